@@ -208,9 +208,9 @@ namespace CloudClipboard
 
             var data = msRecv.GetBuffer();
 
-            int iCrt = 0;
             while (msRecv.Length > 6)  // 包头是2，数据长度是4
             {
+                int iCrt = 0;
                 while (BitConverter.ToUInt16(data, iCrt) != (ushort)shHead)
                 {
                     iCrt++;

@@ -93,8 +93,8 @@ namespace CloudClipboard.Tests
             client.ConnectToServer();
             NetworkStream peer = Accept();
 
-            // 两个包一次写出
-            peer.Write(Pack("one").Concat(Pack("two")).ToArray());
+            // 一个杂字节，两个包，一次写出
+            peer.Write(new byte[] { 7 }.Concat(Pack("one")).Concat(Pack("two")).ToArray());
             Assert.True(got.TryTake(out string first, Wait));
             Assert.True(got.TryTake(out string second, Wait));
             Assert.Equal(new[] { "one", "two" }, new[] { first, second });
