@@ -51,11 +51,13 @@ namespace CloudClipboard
                 socketClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socketClient.Connect(serverHost, serverPort);
                 IsConnected = socketClient.Connected;
+                // 丢掉上个连接剩下的半个包
+                msRecv.SetLength(0);
                 ThreadPool.QueueUserWorkItem(obj =>
                 {
                     // 启动循环接收
-                    LoopRead();
-                });
+                    LoopRead((Socket)obj);
+                }, socketClient);
                 if (OnConnect != null)
                 {
                     OnConnect(this, null);
@@ -100,18 +102,18 @@ namespace CloudClipboard
 
                 while (iSendLength < bData.Length)
                 {
-                    if (socketClient.Poll(100, SelectMode.SelectWrite))
+                    try
                     {
-                        try
+                        if (socketClient.Poll(100, SelectMode.SelectWrite))
                         {
                             iSendLength += socketClient.Send(bData, iSendLength, bData.Length - iSendLength, SocketFlags.None);
                             Debug.WriteLine(string.Format("send ok:{0}", iSendLength));
                         }
-                        catch (Exception)
-                        {
-                            Close();
-                            break;
-                        }
+                    }
+                    catch (Exception)
+                    {
+                        Close();
+                        break;
                     }
                 }
                 IsSending = false;
@@ -142,18 +144,18 @@ namespace CloudClipboard
 
         #region 内部函数
 
-        // 循环接收
-        private void LoopRead()
+        // 循环接收，只关自己的连接
+        private void LoopRead(Socket socket)
         {
-            if (socketClient.Connected)
+            if (socket.Connected)
             {
                 while (true)
                 {
                     try
                     {
-                        if (socketClient.Poll(100, SelectMode.SelectRead))
+                        if (socket.Poll(100, SelectMode.SelectRead))
                         {
-                            int iRecvLength = socketClient.Receive(recvBuffer, recvBuffer.Length, SocketFlags.None);
+                            int iRecvLength = socket.Receive(recvBuffer, recvBuffer.Length, SocketFlags.None);
                             Debug.WriteLine(string.Format("iRecvLength:{0}", iRecvLength));
                             if (iRecvLength > 0)
                             {
@@ -161,12 +163,13 @@ namespace CloudClipboard
                             }
                             else
                             {
-                                Close();
+                                if (socket == socketClient) Close();
+                                break;
                             }
                         }
-                        if (socketClient.Poll(10, SelectMode.SelectError))
+                        if (socket.Poll(10, SelectMode.SelectError))
                         {
-                            Close();
+                            if (socket == socketClient) Close();
                             Debug.WriteLine("SelectMode.SelectError");
                             break;
                         }
@@ -174,7 +177,7 @@ namespace CloudClipboard
                     catch (Exception ex)
                     {
                         Debug.WriteLine(string.Format("recv err:{0}", ex.Message));
-                        Close();
+                        if (socket == socketClient) Close();
                         break;
                     }
                 }

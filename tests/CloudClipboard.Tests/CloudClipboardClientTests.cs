@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CloudClipboard.Tests
@@ -79,8 +80,22 @@ namespace CloudClipboard.Tests
             Assert.Equal(9, client.SendData(Encoding.UTF8.GetBytes("abc")));
             Assert.Equal(1, sends);
             byte[] wire = new byte[9];
-            Accept().ReadExactly(wire);
+            NetworkStream peer = Accept();
+            peer.ReadExactly(wire);
             Assert.Equal(new byte[] { 0xAA, 0x55, 3, 0, 0, 0, 0x61, 0x62, 0x63 }, wire);
+
+            // 对端不读，发到发送缓存满、SendData 在等可写；这时对端挂断，SendData 返回而不抛异常
+            var sending = Task.Factory.StartNew(() => { while (client.SendData(new byte[1024]) > 0) { } }, TaskCreationOptions.LongRunning);
+            int last;
+            do
+            {
+                last = Volatile.Read(ref sends);
+                Thread.Sleep(200);
+            }
+            while (Volatile.Read(ref sends) != last);
+            peer.Socket.Shutdown(SocketShutdown.Send);
+            Assert.True(sending.Wait(Wait));
+            Assert.False(client.IsConnected);
         }
 
         [Fact]
@@ -107,25 +122,51 @@ namespace CloudClipboard.Tests
             peer.Write(three, 4, three.Length - 4);
             Assert.True(got.TryTake(out string third, Wait));
             Assert.Equal("three", third);
+
+            // 旧的接收循环还卡在事件里时重新连接：放开后它不再读或关新连接，新连接挂断只关一次
+            var gate = new ManualResetEventSlim();
+            client.OnRecvComplete += (s, e) => gate.Wait(Wait);
+            peer.Write(Pack("four"));
+            Assert.True(got.TryTake(out string fourth, Wait));
+            client.ConnectToServer();
+            NetworkStream peer2 = Accept();
+            peer2.Write(Pack("five"));
+            Assert.True(got.TryTake(out string fifth, Wait));
+            Assert.Equal("five", fifth);
+            int closes = 0;
+            client.OnClose += (s, e) => Interlocked.Increment(ref closes);
+            gate.Set();
+            peer2.Socket.Close();
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref closes) > 0, Wait));
+            Assert.False(SpinWait.SpinUntil(() => Volatile.Read(ref closes) > 1, 500));
         }
 
         [Fact]
         public void HangUpClosesAndNextSendReconnects()
         {
             int closes = 0;
+            var got = new BlockingCollection<string>();
             client.OnClose += (s, e) => Interlocked.Increment(ref closes);
+            client.OnRecvComplete += (s, e) => got.Add(Encoding.UTF8.GetString(e.Data));
             client.ConnectToServer();
 
-            Accept().Socket.Close();
+            // 挂断前只发了半个包
+            NetworkStream peer = Accept();
+            peer.Write(Pack("lost"), 0, 8);
+            peer.Socket.Close();
             Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref closes) > 0, Wait));
             Assert.False(client.IsConnected);
-            // 接收循环退出前还会再调一次 Close，等它一下，免得它关掉重连的新连接
-            SpinWait.SpinUntil(() => Volatile.Read(ref closes) > 1, 1000);
 
             Assert.Equal(9, client.SendData(Encoding.UTF8.GetBytes("new")));
             byte[] wire = new byte[9];
-            Accept().ReadExactly(wire);
+            NetworkStream peer2 = Accept();
+            peer2.ReadExactly(wire);
             Assert.Equal(Pack("new"), wire);
+
+            // 新连接的包不接在上个连接剩下的半个包后面
+            peer2.Write(Pack("next"));
+            Assert.True(got.TryTake(out string next, Wait));
+            Assert.Equal("next", next);
         }
     }
 }
