@@ -214,7 +214,7 @@ namespace CloudClipboard
             while (msRecv.Length > 6)  // 包头是2，数据长度是4
             {
                 int iCrt = 0;
-                while (BitConverter.ToUInt16(data, iCrt) != (ushort)shHead)
+                while (BitConverter.ToUInt16(data, iCrt) != shHead)
                 {
                     iCrt++;
                     if (msRecv.Length - iCrt < 6) // 剩余长度不能解析
@@ -247,7 +247,7 @@ namespace CloudClipboard
                     Recv_Pkg_Data(bPacket);
 
                     byte[] temp = new byte[msRecv.Length - iCrt - 2 - 4 - iLen];
-                    msRecv.Position = iCrt + 2 + 4 + (int)iLen;
+                    msRecv.Position = iCrt + 2 + 4 + iLen;
                     msRecv.Read(temp, 0, temp.Length);
                     msRecv.SetLength(0);
                     msRecv.Write(temp, 0, temp.Length);

@@ -43,7 +43,7 @@ namespace CloudClipboardServer
                 {
                     // 找包头
                     stream.ReadExactly(head, 0, 2);
-                    while (BitConverter.ToUInt16(head, 0) != (ushort)shHead)
+                    while (BitConverter.ToUInt16(head, 0) != shHead)
                     {
                         head[0] = head[1];
                         stream.ReadExactly(head, 1, 1);
