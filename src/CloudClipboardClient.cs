@@ -189,11 +189,7 @@ namespace CloudClipboard
         {
             if (OnRecvComplete != null)
             {
-                RecvPkgDataEventArgs eargs = new RecvPkgDataEventArgs
-                {
-                    Data = pkgData
-                };
-                OnRecvComplete(this, eargs);
+                OnRecvComplete(this, new RecvPkgDataEventArgs { Data = pkgData });
             }
         }
 
